@@ -200,18 +200,18 @@ namespace TrainSimV0._2
         {
             // Looks in "layouts" under the current working directory, which is not necessarily the
             // executable's folder.
-            string curDir = Environment.CurrentDirectory + "\\layouts";
+            string curDir = Environment.CurrentDirectory + Path.DirectorySeparatorChar + "layouts";
             string[] files = Directory.GetFiles(curDir);
 
             string[] fileNames = new string[files.Length];
 
             // The number of segments in the folder path is also the index of the file-name
             // segment. For example, a folder path with 3 segments puts the file name at index 3.
-            int depth = curDir.Split(new char[] { '\\' }).Length;
+            int depth = curDir.Split(new char[] { Path.DirectorySeparatorChar }).Length;
             
             for (int i = 0; i < files.Length; i++)
             {
-                string prePeriod = files[i].Split(new char[] { '\\' })[depth];
+                string prePeriod = files[i].Split(new char[] { Path.DirectorySeparatorChar })[depth];
                 // Drops the last five characters, the length of ".rail", so "loop.rail" becomes
                 // "loop". Five characters are cut whatever the extension is.
                 prePeriod = prePeriod.Remove(prePeriod.Length - 5);
