@@ -22,8 +22,8 @@ namespace TrainSimV0._2
         }
 
         /// <summary>
-        /// The listener is listening when Run returns. A background thread keeps the program from
-        /// staying open after the window closes.
+        /// The listener is listening when Run returns. The serving thread is a background one, so
+        /// it does not keep the program open after the window closes.
         /// </summary>
         public void Run()
         {
