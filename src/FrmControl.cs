@@ -43,9 +43,15 @@ namespace TrainSimV0._2
         private void FrmControl_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Writes every entry shown in the window to a file in the working directory, then
-            // closes all HTTP routes.
-            DumpToFile();
-            api.Stop();
+            // closes all HTTP routes, also when the file cannot be written.
+            try
+            {
+                DumpToFile();
+            }
+            finally
+            {
+                api.Stop();
+            }
         }
     }
 }

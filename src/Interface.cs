@@ -334,9 +334,9 @@ namespace TrainSimV0._2
             if (isRunning)
             {
                 int id;
-                bool isValidInput = Int32.TryParse(request.QueryString.GetValues(TRAIN_ID)[0], out id);
+                bool isValidInput = Int32.TryParse(request.QueryString.GetValues(TRAIN_ID)?[0], out id);
                 if (!isValidInput)
-                    return "Error:  train_id: " + id + " is not in the correct format.  Please send an integer.";
+                    return "Error:  train_id: " + request.QueryString.GetValues(TRAIN_ID)?[0] + " is not in the correct format.  Please send an integer.";
                 else
                 {
                     // The id is a list index, not the entity ID read from the file. The two match
@@ -360,9 +360,9 @@ namespace TrainSimV0._2
             if (isRunning)
             {
                 int id;
-                bool isValidInput = Int32.TryParse(request.QueryString.GetValues(TURNOUT_ID)[0], out id);
+                bool isValidInput = Int32.TryParse(request.QueryString.GetValues(TURNOUT_ID)?[0], out id);
                 if (!isValidInput)
-                    return "Error:  turnout_id: " + id + " is not in the correct format.  Please send an integer.";
+                    return "Error:  turnout_id: " + request.QueryString.GetValues(TURNOUT_ID)?[0] + " is not in the correct format.  Please send an integer.";
                 else
                 {
                     // Indexed by list position, the same way as trains.
@@ -390,8 +390,8 @@ namespace TrainSimV0._2
             {
                 int id;
                 int speed;
-                bool isIntID = Int32.TryParse(request.QueryString.GetValues(TRAIN_ID)[0], out id);
-                bool isIntSpeed = Int32.TryParse(request.QueryString.GetValues(TRAIN_SPEED)[0], out speed);
+                bool isIntID = Int32.TryParse(request.QueryString.GetValues(TRAIN_ID)?[0], out id);
+                bool isIntSpeed = Int32.TryParse(request.QueryString.GetValues(TRAIN_SPEED)?[0], out speed);
                 string result = "";
 
                 if (!isIntID)
@@ -432,7 +432,7 @@ namespace TrainSimV0._2
             if (isRunning)
             {
                 int turnout_id;
-                bool isValidID = Int32.TryParse(request.QueryString.GetValues(TURNOUT_ID)[0], out turnout_id);
+                bool isValidID = Int32.TryParse(request.QueryString.GetValues(TURNOUT_ID)?[0], out turnout_id);
                 if (!isValidID)
                     return "Error:  Invalid format entered for turnout_id.";
                 else

@@ -6,14 +6,15 @@ namespace TrainSimV0._2
     /// </summary>
     public class Rail
     {
+        private static int NEXT_ID = 0;
+
         /// <summary>
         /// Shared sentinel: reaching it derails a train. Static initializers run in textual order,
-        /// so this instance takes ID 0 before NEXT_ID is reset to 0 below.
+        /// so this instance takes ID 0 and automatic IDs go on from 1.
         /// </summary>
         public static Rail DERAILED = new DerailedRail();
 
         private const int NUM_CONNECTIONS = 2;
-        private static int NEXT_ID = 0;
 
         private int ID;
         private int connectedCount;

@@ -242,41 +242,48 @@ namespace TrainSimV0._2
         {
             // Waits for the previous tick to finish, so ticks never overlap.
             updateLock.WaitOne();
-            Int64 newTime = System.DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-            // Every turnout and train is logged once more than 1000 ms have passed since the last
-            // snapshot.
-            if (newTime - startTime > 1000)
+            // Released in finally, so a tick that throws does not block every later tick.
+            try
             {
-                startTime = newTime;
-                for (int i = 0; i < turnouts.Count; i++)
+                Int64 newTime = System.DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+                // Every turnout and train is logged once more than 1000 ms have passed since the
+                // last snapshot.
+                if (newTime - startTime > 1000)
                 {
-                    logger.Log(turnouts[i].GetJSON());
+                    startTime = newTime;
+                    for (int i = 0; i < turnouts.Count; i++)
+                    {
+                        logger.Log(turnouts[i].GetJSON());
+                    }
+
+                    for (int i = 0; i < trains.Count; i++)
+                    {
+                        logger.Log(trains[i].GetJSON());
+                    }
                 }
+
+                // Collisions are checked after this tick's moves, so they see the new positions.
+                for (int i = 0; i < turnouts.Count; i++)
+                    turnouts[i].Update();
+
+                for (int i = 0; i < trains.Count; i++)
+                    trains[i].Update();
 
                 for (int i = 0; i < trains.Count; i++)
                 {
-                    logger.Log(trains[i].GetJSON());
+                    // Every ordered pair is tried. The reverse call returns early because both
+                    // trains are already derailed.
+                    for(int j = 0; j < trains.Count; j++)
+                    {
+                        if (i != j)
+                            trains[i].DetectCollision(trains[j]);
+                    }
                 }
             }
-
-            // Collisions are checked after this tick's moves, so they see the new positions.
-            for (int i = 0; i < turnouts.Count; i++)
-                turnouts[i].Update();
-
-            for (int i = 0; i < trains.Count; i++)
-                trains[i].Update();
-
-            for (int i = 0; i < trains.Count; i++)
+            finally
             {
-                // Every ordered pair is tried. The reverse call returns early because both trains
-                // are already derailed.
-                for(int j = 0; j < trains.Count; j++)
-                {
-                    if (i != j)
-                        trains[i].DetectCollision(trains[j]);
-                }
+                updateLock.Release();
             }
-            updateLock.Release();
         }
     }
 

@@ -248,12 +248,12 @@ namespace TrainSimV0._2
         }
 
         /// <summary>
-        /// Returns the target, or INVALID_SPEED for values outside -1..3. The speed itself changes
-        /// later, one step per acceleration period.
+        /// Returns the target, or INVALID_SPEED for values outside -1..3 and for a derailed train,
+        /// which stays derailed. The speed itself changes later, one step per acceleration period.
         /// </summary>
         public int SetSpeed(int speedVal)
         {
-            if (speedVal < MIN_SPEED || speedVal > MAX_SPEED)
+            if (speedVal < MIN_SPEED || speedVal > MAX_SPEED || status == DERAILED)
                 return INVALID_SPEED;
             else
             {

@@ -137,6 +137,9 @@ namespace TrainSimV0._2.Tests
             // Both trains derail on the siding's first piece, where train 1 stands.
             Assert.Equal("DERAILED", Field(Train(1), "status"));
             Assert.Equal("-1", Field(Train(0), "x"));
+            Get("setTrainSpeed/?train_id=0&speed=1");
+            Thread.Sleep(1000);
+            Assert.Equal("DERAILED", Field(Train(0), "status"));
             Assert.Equal("Error:  Invalid format entered for turnout_id.", Get("switchTurnout/?turnout_id=x"));
         }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using Xunit;
 
 namespace TrainSimV0._2.Tests
@@ -41,6 +43,17 @@ namespace TrainSimV0._2.Tests
             Turnout t = new Turnout(0);
             Assert.True(d.ConnectRail(t));
             Assert.Null(t.GetNextRail(d));
+
+            // A new domain runs Rail's static initializers afresh, as the program does at start.
+            AppDomain fresh = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
+            fresh.DoCallBack(CompareFirstAutomaticIdWithSentinel);
+            Assert.False((bool)fresh.GetData("same"));
+            AppDomain.Unload(fresh);
+        }
+
+        private static void CompareFirstAutomaticIdWithSentinel()
+        {
+            AppDomain.CurrentDomain.SetData("same", new Rail(-1).GetID() == Rail.DERAILED.GetID());
         }
 
         [Fact]
@@ -111,6 +124,22 @@ namespace TrainSimV0._2.Tests
             Assert.Equal("2", RouteTests.Field(json, "rail_id"));
             Assert.Equal("STOPPED", RouteTests.Field(json, "status"));
             Assert.Equal("0", RouteTests.Field(json, "speed"));
+        }
+
+        [Fact]
+        public void TickThatThrowsLetsLaterTicksRun()
+        {
+            Interface.logger = new Logger();
+            Simulator s = new Simulator(new Options("{\"layout\":\"loop\",\"ticks_per_second\":1000}"), Interface.logger);
+            // A train with no rail throws in the snapshot logged about once a second.
+            s.trains.Add(new Train(null, null));
+            s.trains[0].SetSpeed(3);
+            s.StartTimer();
+            Thread.Sleep(1500);
+            string json = s.trains[0].GetJSON();
+            Thread.Sleep(500);
+            s.StopTimer();
+            Assert.NotEqual(json, s.trains[0].GetJSON());
         }
 
         [Fact]
