@@ -334,9 +334,10 @@ namespace TrainSimV0._2
             if (isRunning)
             {
                 int id;
-                bool isValidInput = Int32.TryParse(request.QueryString.GetValues(TRAIN_ID)?[0], out id);
+                string idRequest = request.QueryString.GetValues(TRAIN_ID)?[0];
+                bool isValidInput = Int32.TryParse(idRequest, out id);
                 if (!isValidInput)
-                    return "Error:  train_id: " + request.QueryString.GetValues(TRAIN_ID)?[0] + " is not in the correct format.  Please send an integer.";
+                    return "Error:  train_id: " + idRequest + " is not in the correct format.  Please send an integer.";
                 else
                 {
                     // The id is a list index, not the entity ID read from the file. The two match
@@ -360,9 +361,10 @@ namespace TrainSimV0._2
             if (isRunning)
             {
                 int id;
-                bool isValidInput = Int32.TryParse(request.QueryString.GetValues(TURNOUT_ID)?[0], out id);
+                string idRequest = request.QueryString.GetValues(TURNOUT_ID)?[0];
+                bool isValidInput = Int32.TryParse(idRequest, out id);
                 if (!isValidInput)
-                    return "Error:  turnout_id: " + request.QueryString.GetValues(TURNOUT_ID)?[0] + " is not in the correct format.  Please send an integer.";
+                    return "Error:  turnout_id: " + idRequest + " is not in the correct format.  Please send an integer.";
                 else
                 {
                     // Indexed by list position, the same way as trains.
