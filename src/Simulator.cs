@@ -16,7 +16,7 @@ namespace TrainSimV0._2
         public List<Rail> rails;
         public List<Turnout> turnouts;
         private Logger logger;
-        private System.Timers.Timer t;
+        private System.Timers.Timer timer;
         /// <summary>
         /// Binary semaphore, because System.Timers.Timer can fire the next tick on another pool
         /// thread while the last one is still running.
@@ -31,13 +31,13 @@ namespace TrainSimV0._2
             turnouts = new List<Turnout>();
             LoadFromFile(options.Layout);
 
-            t = new System.Timers.Timer();
+            timer = new System.Timers.Timer();
             // Integer division: 60 ticks per second gives 16 ms, not 16.7. A value of 0 throws
             // DivideByZeroException, and values above 1000 give an interval of 0, which Timer
             // rejects.
-            t.Interval = 1000 / options.ticksPerSecond; //1s / #ticks/s = s/tick
-            t.Elapsed += new System.Timers.ElapsedEventHandler(Update_tick);
-            t.AutoReset = true;
+            timer.Interval = 1000 / options.ticksPerSecond; //1s / #ticks/s = s/tick
+            timer.Elapsed += new System.Timers.ElapsedEventHandler(Update_tick);
+            timer.AutoReset = true;
             // Milliseconds, used only to log a snapshot about once a second.
             startTime = System.DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             logger = l;
@@ -192,7 +192,7 @@ namespace TrainSimV0._2
                         int id = Int32.Parse(parts[0].Substring(1));
                         // Train line: id;current;previous;speed. Train replaces a speed outside
                         // -1..3 with 0.
-                        int status = Int32.Parse(parts[3].Trim());
+                        int speed = Int32.Parse(parts[3].Trim());
 
                         // '-' leaves the reference null, e.g. a train with no previous rail.
                         if (parts[1][0] != '-')
@@ -213,7 +213,7 @@ namespace TrainSimV0._2
                                 prevRail = turnouts[prevRef];
                         }
 
-                        Train train = new Train(currRail, prevRail, status, id);
+                        Train train = new Train(currRail, prevRail, speed, id);
                         trains.Add(train);
                     }
 
@@ -230,12 +230,12 @@ namespace TrainSimV0._2
 
         public void StartTimer()
         {
-            t.Start();
+            timer.Start();
         }
 
         public void StopTimer()
         {
-            t.Stop();
+            timer.Stop();
         }
 
         private void Update_tick(Object sender, EventArgs e)
