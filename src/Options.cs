@@ -14,7 +14,7 @@ namespace TrainSimV0._2
         private string layout;
         private int trainSpeedThreshold = 60;
         private int turnoutFailRate = 1;
-        public int ticksPerSecond = 60;
+        private int ticksPerSecond = 60;
 
         /// <summary>
         /// Key names differ from property names: turnout_switch_threshold sets

@@ -35,7 +35,7 @@ namespace TrainSimV0._2
             // Integer division: 60 ticks per second gives 16 ms, not 16.7. A value of 0 throws
             // DivideByZeroException, and values above 1000 give an interval of 0, which Timer
             // rejects.
-            timer.Interval = 1000 / options.ticksPerSecond; //1s / #ticks/s = s/tick
+            timer.Interval = 1000 / options.TicksPerSecond; //1s / #ticks/s = s/tick
             timer.Elapsed += new System.Timers.ElapsedEventHandler(Update_tick);
             timer.AutoReset = true;
             // Milliseconds, used only to log a snapshot about once a second.
