@@ -406,11 +406,10 @@ namespace TrainSimV0._2
                 }
                 else
                 {
-                    // The range -1..3 matches Train.MIN_SPEED and Train.MAX_SPEED. -1 means
-                    // reverse.
+                    // Speeds run from Train.MIN_SPEED (-1, reverse) to Train.MAX_SPEED (3).
                     if (id < 0 || id >= trains.Count)
                         result = "Error:  Train ID out of range";
-                    else if (speed < -1 || speed > 3)
+                    else if (speed < Train.MIN_SPEED || speed > Train.MAX_SPEED)
                         result = "Error:  Train Speed out of range";
                     else
                     {
