@@ -178,7 +178,7 @@ namespace TrainSimV0._2
         private void Derail()
         {
             status = DERAILED;
-            isAccelerating = false;;
+            isAccelerating = false;
             int x = currentRail.X;
             int y = currentRail.Y;
             int o = currentRail.Orientation;
@@ -265,11 +265,9 @@ namespace TrainSimV0._2
 
         public string GetJSON()
         {
-            string status = GetStatusString();
-            string rail_type = GetRailType();
             // Percent of the way to the next move, e.g. 45 of 60 gives 75. After a mirrored
             // progress it can briefly exceed 100.
-            int progress = (int)(100 * ((float)moveProgress / (float) moveThreshold));
+            int progress = (int)(100 * ((float)moveProgress / moveThreshold));
             
 
             string result = "{";
@@ -282,9 +280,9 @@ namespace TrainSimV0._2
             // For a derailed train this is the automatic ID of its DerailedRail, not a layout
             // rail.
             result += "\"rail_id\": " + currentRail.GetID() + ", ";
-            result += "\"rail_type\": \"" + rail_type + "\", ";
+            result += "\"rail_type\": \"" + GetRailType() + "\", ";
             result += "\"speed\": " + speed + ", ";
-            result += "\"status\": \"" + status + "\", ";
+            result += "\"status\": \"" + GetStatusString() + "\", ";
             result += "\"progress\": " + progress;
             result += "}";
             return result;
