@@ -27,15 +27,14 @@ namespace TrainSimV0._2
             // Hour, minute and second are joined without separators or zero padding, so 9:30:07
             // becomes "93007".
             string time = " " + DateTime.Now.Year + "-" + DateTime.Now.Month + "-" + DateTime.Now.Day + "-"
-                + DateTime.Now.Hour + DateTime.Now.Minute + DateTime.Now.Second + "";
+                + DateTime.Now.Hour + DateTime.Now.Minute + DateTime.Now.Second;
 
             string fileName = "Log" + time + ".txt";
             using (StreamWriter Output = new StreamWriter(fileName))
             {
                 foreach (var Line in logger.Items)
                 {
-                    string item = Line.ToString();
-                    Output.WriteLine(item);
+                    Output.WriteLine(Line.ToString());
                 }
             }
         }
