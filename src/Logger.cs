@@ -21,7 +21,7 @@ namespace TrainSimV0._2
 
         public void Log(string message)
         {
-            //Called from Thread, so we need to protect access (business) to Control.
+            //Called from Thread, so we need to protect access to the Control.
             if (this.InvokeRequired)
             {
                 // Timer ticks run on pool threads. Invoke moves the call onto the UI thread and
