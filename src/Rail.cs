@@ -6,7 +6,7 @@ namespace TrainSimV0._2
     /// </summary>
     public class Rail
     {
-        private static int NEXT_ID = 0;
+        private static int NextID = 0;
 
         /// <summary>
         /// Shared sentinel: reaching it derails a train. Static initializers run in textual order,
@@ -77,8 +77,8 @@ namespace TrainSimV0._2
         {
             if (otherId == -1)
             {
-                ID = NEXT_ID;
-                NEXT_ID++;
+                ID = NextID;
+                NextID++;
             }
             else
             {
